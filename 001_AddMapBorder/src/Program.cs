@@ -17,17 +17,17 @@ namespace AddMapBorder
                 Console.WriteLine("---------------------------------");
 
                 string selfPath = Assembly.GetEntryAssembly().Location;
-                int lastBackSlash = selfPath.LastIndexOf("\\");
+                int lastBackSlash = selfPath.LastIndexOf(Path.DirectorySeparatorChar);
                 string folderPath = selfPath.Substring(0, lastBackSlash);
                 string mapName = "";
 
                 bool toAsk = true;
 
-                while (toAsk || !File.Exists(folderPath + "\\" + mapName))
+                while (toAsk || !File.Exists(folderPath + "/" + mapName))
                 {
                     if (!toAsk)
                     {
-                        Console.WriteLine("Can't find the map : " + folderPath + "\\" + mapName + ".");
+                        Console.WriteLine("Can't find the map : " + folderPath + "/" + mapName + ".");
                         Console.WriteLine("\n\n\n");
                     }
                     else
@@ -41,7 +41,7 @@ namespace AddMapBorder
                 Console.WriteLine("File exist ! ");
 
 
-                string contents = File.ReadAllText(folderPath + "\\" + mapName);
+                string contents = File.ReadAllText(folderPath + "/" + mapName);
 
                 List<Tuple<int, int, int>> IDs = GetIDs(folderPath); //int 1 = ID; int 2 = min; int 3 = max
                 Tuple<int, int> size = GetSize(contents);
@@ -145,7 +145,7 @@ namespace AddMapBorder
                 } while (GIDmatch.ToString() != "");
 
                 // The map file is overwritten in place, with no backup.
-                File.WriteAllText(folderPath + "\\" + mapName, contents);
+                File.WriteAllText(folderPath + "/" + mapName, contents);
 
                 Console.WriteLine("Press ESC to stop or just press any button to continue...");
             } while (Console.ReadKey(true).Key != ConsoleKey.Escape);
@@ -188,9 +188,9 @@ namespace AddMapBorder
         /// </summary>
         static List<Tuple<int, int, int>> GetIDs(string folderPath)
         {
-            if (!File.Exists(folderPath + "\\infos.txt"))
+            if (!File.Exists(folderPath + "/infos.txt"))
             {
-                Console.WriteLine("Can't find infos.xml at " + folderPath + "\\infos.txt.");
+                Console.WriteLine("Can't find infos.xml at " + folderPath + "/infos.txt.");
                 Console.WriteLine("Press any key to exit.");
                 Console.ReadKey();
                 Environment.Exit(0);
@@ -198,7 +198,7 @@ namespace AddMapBorder
             
             List<Tuple<int, int, int>> ret = new List<Tuple<int, int, int>>();
 
-            string contents = File.ReadAllText(folderPath + "\\infos.txt");
+            string contents = File.ReadAllText(folderPath + "/infos.txt");
 
             string IDsstr = @"\d{1,}(/)\d{1,}(/)\d{1,}";
             Regex r = new Regex(IDsstr);

@@ -10,7 +10,7 @@ namespace TiledShareHeader
             System.Console.WriteLine(" Enter the reference map name : ");
 
             string path = Assembly.GetEntryAssembly().Location;
-            int separator = path.LastIndexOf(@"\");
+            int separator = path.LastIndexOf(Path.DirectorySeparatorChar);
 
             String ExePath = path.Substring(0, separator);
 
