@@ -87,6 +87,17 @@ public class AddMapBorderTests : IDisposable
         AssertBorder("map.tmx", 8, 8);
     }
 
+    [Fact]
+    public void AnyKeyStartsAgainAndTallerOrWiderMapsGetAnAngleAtEveryCorner()
+    {
+        File.WriteAllText(Path.Combine(dir, "tall.tmx"), Tool.Map(6, 10));
+        File.WriteAllText(Path.Combine(dir, "wide.tmx"), Tool.Map(10, 6));
+        File.WriteAllText(Path.Combine(dir, "infos.txt"), Infos);
+        Tool.Run(dir, "AddMapBorder", "tall.tmx\nxwide.tmx\n\u001b");
+        AssertBorder("tall.tmx", 6, 10);
+        AssertBorder("wide.tmx", 10, 6);
+    }
+
     [Theory]
     [InlineData(false, "", "Can't find infos.xml at {0}/infos.txt.")]
     public void MissingInfosEndsAndLeavesTheMapAsItWas(bool infos, string map, string message)

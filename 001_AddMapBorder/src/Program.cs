@@ -63,7 +63,7 @@ namespace AddMapBorder
 
                 for (int j = 0; j < 4; j++)
                 {
-                        perimeter.Add(GenerateLine(size, IDs, rnd));
+                        perimeter.Add(GenerateLine(j % 2 == 0 ? size : new Tuple<int, int>(sizeY, sizeX), IDs, rnd));
                 }
 
 
@@ -111,7 +111,7 @@ namespace AddMapBorder
                                 else if ((pos + 1) % sizeX == 0)
                                 {
                                     border = 1;
-                                    pos_BorderArray = sizeX - pos/sizeX - 1;
+                                    pos_BorderArray = sizeY - pos/sizeX - 1;
                                 }
                                 else if (pos > sizeX * sizeY - sizeX)
                                 {
@@ -255,8 +255,8 @@ namespace AddMapBorder
 
         static List<int> GenerateLine(Tuple<int, int> size, List<Tuple<int, int, int>> IDs, Random rnd)
         {
-            // The line holds exactly sizeX entries: one angle at each end plus sizeX - 2 in
-            // between.
+            // The line holds exactly size.Item1 entries, the length of its side: one angle at each
+            // end plus size.Item1 - 2 in between.
             List<int> line = new List<int>(); //Entire perimeter, loops over
 
             line.Add(IDs[1].Item1); //prepare angle
@@ -268,8 +268,6 @@ namespace AddMapBorder
             int idBefPat = IDs[1].Item2; //How many blocks before first segment.
 
 
-            // Lines are always sized by width, yet the left and right sides are indexed by row, so
-            // a map taller than it is wide runs past the end of the line.
             while (line.Count < size.Item1 - 1) //We keep going till we reach the size (-1 because we will add a method to stop walls, adding patterns.) 
             {
                 Tuple<int, int, int> wallsegm = IDs[0]; //Will be the segment used next (cave stones)
