@@ -100,7 +100,8 @@ public class AddMapBorderTests : IDisposable
 
     [Theory]
     [InlineData(false, "", "Can't find infos.xml at {0}/infos.txt.")]
-    public void MissingInfosEndsAndLeavesTheMapAsItWas(bool infos, string map, string message)
+    [InlineData(true, "<map>\n<tileset firstgid=\"1\" name=\"a\">\n</tileset>\n</map>\n", "Can't find map size...")]
+    public void MissingInfosOrSizeEndsAndLeavesTheMapAsItWas(bool infos, string map, string message)
     {
         if (map == "") map = Tool.Map(4, 4);
         File.WriteAllText(Path.Combine(dir, "map.tmx"), map);

@@ -227,14 +227,12 @@ namespace AddMapBorder
 
         static Tuple<int, int> GetSize(string contents)
         {
-            // If width=" is missing, IndexOf returns -1, yet adding the prefix length keeps the
-            // start from ever being -1, so the check below does not catch that case.
-            int IDXstart = contents.IndexOf(@"width=""") + @"width=""".Length;
-            int IDXend = contents.IndexOf(@"""", IDXstart);
+            int IDXstart = contents.IndexOf(@"width=""");
+            int IDXend = IDXstart == -1 ? -1 : contents.IndexOf(@"""", IDXstart + @"width=""".Length);
 
             // The first width and height attributes in the file are taken as the map size.
-            int IDYstart = contents.IndexOf(@"height=""") + @"height=""".Length;
-            int IDYend = contents.IndexOf(@"""", IDYstart);
+            int IDYstart = contents.IndexOf(@"height=""");
+            int IDYend = IDYstart == -1 ? -1 : contents.IndexOf(@"""", IDYstart + @"height=""".Length);
 
             if (IDXstart == -1 || IDXend == -1 || IDYstart == -1 || IDYend == -1)
             {
@@ -244,6 +242,8 @@ namespace AddMapBorder
                 Environment.Exit(0);
             }
 
+            IDXstart += @"width=""".Length;
+            IDYstart += @"height=""".Length;
             int IDX = int.Parse(contents.Substring(IDXstart, IDXend - IDXstart));
             int IDY = int.Parse(contents.Substring(IDYstart, IDYend - IDYstart));
 
