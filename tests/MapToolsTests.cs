@@ -77,11 +77,13 @@ public class AddMapBorderTests : IDisposable
                 }
     }
 
-    [Fact]
-    public void AsksAgainForAMissingMapThenBordersEveryLayer()
+    [Theory]
+    [InlineData(Infos)]
+    [InlineData("1/3/6 2/2/2 3/2/3")]
+    public void AsksAgainForAMissingMapThenBordersEveryLayer(string infos)
     {
         File.WriteAllText(Path.Combine(dir, "map.tmx"), Tool.Map(8, 8));
-        File.WriteAllText(Path.Combine(dir, "infos.txt"), Infos);
+        File.WriteAllText(Path.Combine(dir, "infos.txt"), infos);
         string output = Tool.Run(dir, "AddMapBorder", "nosuch.tmx\nmap.tmx\n\u001b");
         Assert.Contains("Can't find the map : " + dir + "/nosuch.tmx.", output);
         AssertBorder("map.tmx", 8, 8);

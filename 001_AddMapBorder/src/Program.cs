@@ -281,10 +281,10 @@ namespace AddMapBorder
                     {
                         // rnd.Next has an exclusive upper bound, so any entry from index 2 up to
                         // the last can be picked. With only three entries this always yields entry
-                        // 2, so a repeat of the last pattern would loop forever.
+                        // 2, which is then taken again, as no other pattern exists.
                         wallsegm = IDs[rnd.Next(0, IDs.Count - 2) + 2]; //Gen next pattern. -2 because angle patterns are removed, and we add 2 to skip them. (And we loop again if the same pattern is picked up 2 times.)
 
-                    } while (lastPattern == wallsegm.Item1);
+                    } while (lastPattern == wallsegm.Item1 && IDs.Count > 3);
 
 
 
