@@ -17,8 +17,8 @@ namespace AddMapBorder
                 Console.WriteLine("---------------------------------");
 
                 string selfPath = Assembly.GetEntryAssembly().Location;
-                int lastBackSlash = selfPath.LastIndexOf(Path.DirectorySeparatorChar);
-                string folderPath = selfPath.Substring(0, lastBackSlash);
+                int lastSeparator = selfPath.LastIndexOf(Path.DirectorySeparatorChar);
+                string folderPath = selfPath.Substring(0, lastSeparator);
                 string mapName = "";
 
                 bool toAsk = true;
