@@ -36,15 +36,15 @@ namespace TiledShareHeader
             {
                 
                 string content = File.ReadAllText(file);
-                var i_ = content.IndexOf("<tileset");
+                var start_ = content.IndexOf("<tileset");
                 var end_ = content.LastIndexOf("</tileset");
-                if (i_ < 0 || end_ < i_)
+                if (start_ < 0 || end_ < start_)
                 {
                     continue;
                 }
                 // Header excludes the last closing tag, matching the reference slice, so the file
                 // keeps one "</tileset" after replacement.
-                var header = content.Substring(i_, end_ - i_);
+                var header = content.Substring(start_, end_ - start_);
                 // Replace swaps every occurrence of the slice, and the reference map itself is
                 // rewritten if it is XML.
                 content = content.Replace(header, data);
